@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+
+namespace RecoveryWizard;
+
+internal sealed record LogUndoPreview(
+    RecoveryBatch Batch,
+    string TransactionId,
+    string BeginLsn,
+    string CommitLsn,
+    IReadOnlyList<LogUndoRow> Rows,
+    IReadOnlyList<string> ForeignKeys)
+{
+    /// <summary>
+    /// Rows must hold at least one row, or this throws.
+    /// </summary>
+    public string ChangeLsn => Rows[0].Lsn;
+}

@@ -15,3 +15,9 @@ internal sealed record LogUndoPreview(
     /// </summary>
     public string ChangeLsn => Rows[0].Lsn;
 }
+
+/// <summary>
+/// One decoded change. A null value means the row is absent in that state.
+/// </summary>
+internal sealed record LogUndoRow(
+    string Lsn, string Table, int Key, string Operation, string? CurrentValue, string? RestoredValue);

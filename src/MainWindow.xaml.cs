@@ -81,7 +81,11 @@ public partial class MainWindow : Window
             // Runs on Loaded and is cancelled with the session when the window closes.
             var latest = await SolvetecUpdateClient.GetLatestVersionAsync(session.Token);
             if (SolvetecUpdateClient.IsNewer(latest, AppVersion.Current))
+            {
                 Status.Text = $"Version {latest} is available.{Environment.NewLine}{WebsiteButton.ToolTip}";
+                // Modeless, so the wizard stays usable while the notice is open.
+                new UpdateAvailableWindow(AppVersion.Current, latest) { Owner = this }.Show();
+            }
         }
         catch (Exception error) when (error is HttpRequestException or OperationCanceledException or InvalidDataException or IOException)
         {

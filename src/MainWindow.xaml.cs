@@ -479,6 +479,13 @@ public partial class MainWindow : Window
         {
             EndCancelableOperation();
             HideActivity();
+            // An apply never returns RollbackVerified, so this result means the commit attempt
+            // threw. The page is redrawn with the error as the commit result, so Next reads Close.
+            if (step == 7 && applyAttempted && result?.Outcome == RecoveryOutcome.RollbackVerified)
+            {
+                result = new RecoveryResult(RecoveryOutcome.CommitUncertain, Status.Text);
+                ShowStep();
+            }
             SetBusy(false);
         }
     }

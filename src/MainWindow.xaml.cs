@@ -70,7 +70,7 @@ public partial class MainWindow : Window
         InitializeComponent();
         Loaded += CheckForUpdateOnStartup;
         activityTimer.Tick += (_, _) => UpdateElapsed();
-        Server.Text = @"lpc:.\SQLEXPRESS";
+        Server.Text = RecoveryBatch.LocalEndpoint;
         ShowStep();
     }
 
@@ -559,7 +559,7 @@ public partial class MainWindow : Window
         engineMajor = Version.TryParse(discovered.Version, out var discoveredVersion)
             ? discoveredVersion.Major : 0;
         // Next on the connection page stays disabled until this is true.
-        connectionTested = engineMajor >= 13;
+        connectionTested = engineMajor >= SyntheticLogUndo.MinimumEngineVersion;
         if (!connectionTested)
             connectedServer += "\nMSSQL LogUndo requires SQL Server 2016 or later.";
         else if (engineMajor != 17)

@@ -31,7 +31,7 @@ internal sealed record NativeRestorePlan(
         // Only integrated security to the local shared-memory SQLEXPRESS instance is accepted.
         if (!settings.IntegratedSecurity ||
             !string.Equals(
-                settings.DataSource, "lpc:.\\SQLEXPRESS",
+                settings.DataSource, RecoveryBatch.LocalEndpoint,
                 StringComparison.OrdinalIgnoreCase))
         {
             throw new InvalidOperationException(

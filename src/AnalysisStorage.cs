@@ -31,7 +31,7 @@ internal sealed record AnalysisStorage(
         workingName[..Math.Min(workingName.Length, 119)] + "_Analysis";
 
     public static async Task<AnalysisStorage> PrepareAsync(
-        string connection, SqlCredential credential, DatabaseInfo working, DatabaseInfo? existing,
+        string connectionString, SqlCredential credential, DatabaseInfo working, DatabaseInfo? existing,
         CancellationToken cancellation)
     {
         var name = existing?.Name ?? DefaultName(working.Name);
@@ -43,7 +43,7 @@ internal sealed record AnalysisStorage(
             "Select a separate writable analysis database with visible identity.");
         // The session must be in the working copy so that DB_ID() and sys.dm_db_log_space_usage
         // describe it.
-        await using var target = OpenFor(connection, credential, working.Name);
+        await using var target = OpenFor(connectionString, credential, working.Name);
         await target.OpenAsync(cancellation);
         await using var used = new SqlCommand("""
             SELECT used_log_space_in_bytes FROM sys.dm_db_log_space_usage
@@ -62,7 +62,7 @@ internal sealed record AnalysisStorage(
         // throw OverflowException instead of wrapping negative and passing the free-space test.
         var estimate = Math.Max(64L * 1048576, checked(logBytes * 3));
         // A new database does not exist yet, so free space is measured from master.
-        await using var store = OpenFor(connection, credential, existing?.Name ?? "master");
+        await using var store = OpenFor(connectionString, credential, existing?.Name ?? "master");
         await store.OpenAsync(cancellation);
         // For a new database, each default data and log path is matched to the longest mount point
         // that already hosts a database file. COUNT_BIG(...) = 2 yields NULL unless both paths
@@ -122,7 +122,7 @@ internal sealed record AnalysisStorage(
             create.Parameters.Add("@name", SqlDbType.NVarChar, 128).Value = name;
             await create.ExecuteNonQueryAsync(cancellation);
         }
-        await using var selected = OpenFor(connection, credential, name);
+        await using var selected = OpenFor(connectionString, credential, name);
         await selected.OpenAsync(cancellation);
         await using var identification = new SqlCommand(
             "SELECT database_guid FROM sys.database_recovery_status WHERE database_id = DB_ID();",
@@ -137,17 +137,17 @@ internal sealed record AnalysisStorage(
     }
 
     public static async Task<string> AssessAsync(
-        string connection, SqlCredential credential, DatabaseInfo working, CancellationToken cancellation)
+        string connectionString, SqlCredential credential, DatabaseInfo working, CancellationToken cancellation)
     {
-        var sizes = await ReadSizesAsync(connection, credential, working, cancellation);
+        var sizes = await ReadSizesAsync(connectionString, credential, working, cancellation);
         return $"Data files   {sizes.DataBytes / 1048576.0:N1} MiB\n" +
             $"Log files   {sizes.LogBytes / 1048576.0:N1} MiB ({sizes.UsedLogBytes / 1048576.0:N1} MiB in use)";
     }
 
     public static async Task<DatabaseSizes> ReadSizesAsync(
-        string connection, SqlCredential credential, DatabaseInfo working, CancellationToken cancellation)
+        string connectionString, SqlCredential credential, DatabaseInfo working, CancellationToken cancellation)
     {
-        await using var target = OpenFor(connection, credential, working.Name);
+        await using var target = OpenFor(connectionString, credential, working.Name);
         await target.OpenAsync(cancellation);
         await using var command = new SqlCommand("""
             SELECT SUM(CASE WHEN f.type=0 THEN CONVERT(bigint,f.size)*8192 ELSE 0 END),
@@ -171,11 +171,11 @@ internal sealed record AnalysisStorage(
     }
 
     public async Task<LogTimeline> PrepareTimelineAsync(
-        string connection, SqlCredential credential, DatabaseInfo working,
+        string connectionString, SqlCredential credential, DatabaseInfo working,
         CancellationToken cancellation, Func<string, bool?> choose)
     {
         // Read existing evidence before a potentially long cold scan.
-        var existing = await ReadTimelineAsync(connection, credential, working, cancellation);
+        var existing = await ReadTimelineAsync(connectionString, credential, working, cancellation);
         if (existing is not null)
         {
             // null cancels, true reuses the saved scan, and false rescans and replaces it.
@@ -184,13 +184,13 @@ internal sealed record AnalysisStorage(
             if (action == true) return existing;
         }
         // Replacement is requested only when a saved scan was actually found.
-        return await ScanAndStoreAsync(connection, credential, working, existing is not null, cancellation);
+        return await ScanAndStoreAsync(connectionString, credential, working, existing is not null, cancellation);
     }
 
     public async Task<LogTimeline?> ReadTimelineAsync(
-        string connection, SqlCredential credential, DatabaseInfo working, CancellationToken cancellation)
+        string connectionString, SqlCredential credential, DatabaseInfo working, CancellationToken cancellation)
     {
-        await using var store = OpenFor(connection, credential, Name);
+        await using var store = OpenFor(connectionString, credential, Name);
         await store.OpenAsync(cancellation);
         // The lookup uses the table keyed by copy GUID, name and recovery fork first. It falls
         // back to the table keyed only by WorkingId only inside the default-named store, and only
@@ -219,13 +219,13 @@ internal sealed record AnalysisStorage(
     }
 
     public async Task<LogTimeline> ScanAndStoreAsync(
-        string connection, SqlCredential credential, DatabaseInfo working, bool replace,
+        string connectionString, SqlCredential credential, DatabaseInfo working, bool replace,
         CancellationToken cancellation)
     {
         // The scan runs before the transaction begins, so the lock and transaction are held only
         // for the short save batch.
-        var timeline = await SyntheticLogUndo.ScanAsync(connection, working, cancellation, credential);
-        await using var store = OpenFor(connection, credential, Name);
+        var timeline = await SyntheticLogUndo.ScanAsync(connectionString, working, cancellation, credential);
+        await using var store = OpenFor(connectionString, credential, Name);
         await store.OpenAsync(cancellation);
         await using var tx = (SqlTransaction)await store.BeginTransactionAsync(cancellation);
         // All batches that write runs or scans take the same exclusive app lock, so they
@@ -272,10 +272,10 @@ internal sealed record AnalysisStorage(
     }
 
     public async Task StoreAsync(
-        string connection, SqlCredential credential, AnalysisRun run, LogUndoPreview preview,
+        string connectionString, SqlCredential credential, AnalysisRun run, LogUndoPreview preview,
         CancellationToken cancellation)
     {
-        await using var store = OpenFor(connection, credential, Name);
+        await using var store = OpenFor(connectionString, credential, Name);
         await store.OpenAsync(cancellation);
         await using var transaction = (SqlTransaction)await store.BeginTransactionAsync(cancellation);
         await using var command = new SqlCommand("""
@@ -306,11 +306,11 @@ internal sealed record AnalysisStorage(
         await transaction.CommitAsync(CancellationToken.None);
     }
 
-    private static SqlConnection OpenFor(string connection, SqlCredential credential, string database)
+    private static SqlConnection OpenFor(string connectionString, SqlCredential credential, string database)
     {
         // InitialCatalog overrides any database named in the connection string, so each batch runs
         // where DB_ID() refers to the intended database.
-        var builder = new SqlConnectionStringBuilder(connection)
+        var builder = new SqlConnectionStringBuilder(connectionString)
             {InitialCatalog = database, ApplicationIntent = ApplicationIntent.ReadWrite};
         return new SqlConnection(builder.ConnectionString, credential);
     }

@@ -566,18 +566,18 @@ public partial class MainWindow : Window
             connectedServer += "\nThis SQL Server version has not been validated. Recovery is available when the log records pass the decoder's checks.";
     }
 
-    private void SetRestoreRange(LogTimeline value)
+    private void SetRestoreRange(LogTimeline timeline)
     {
         // Clears the selection and the old range before applying new bounds, so the new start and
         // end are not checked against the previous scan's range.
         RestoreDate.SelectedDate = null;
         RestoreDate.DisplayDateStart = null;
         RestoreDate.DisplayDateEnd = null;
-        var begin = value.Start;
-        var end = value.End;
+        var begin = timeline.Start;
+        var end = timeline.End;
         RestoreDate.DisplayDateStart = begin.Date;
         RestoreDate.DisplayDateEnd = end.Date;
-        var latestCommit = value.Transactions.Max(entry => entry.Committed);
+        var latestCommit = timeline.Transactions.Max(entry => entry.Committed);
         // Defaults the restore point to one millisecond before the latest commit, so that
         // transaction is reversed unless the user picks another time. For example, a latest commit
         // at 10:15:30.250 gives 10:15:30.249. With no commit times, Max returns null and the log
@@ -792,10 +792,10 @@ public partial class MainWindow : Window
         // Layout is forced so the status frame position and canvas size are current before pieces
         // are placed.
         ContentScroll.UpdateLayout();
-        var verificationBottom = StatusFrame
+        var statusBottom = StatusFrame
             .TranslatePoint(new Point(0, StatusFrame.ActualHeight), ContentScroll).Y;
         // The burst starts below the status frame, never above the top of the content.
-        Celebration.Margin = new Thickness(0, Math.Max(0, verificationBottom), 0, 0);
+        Celebration.Margin = new Thickness(0, Math.Max(0, statusBottom), 0, 0);
         Celebration.Visibility = Visibility.Visible;
         Celebration.UpdateLayout();
         var width = Celebration.ActualWidth;
@@ -819,10 +819,9 @@ public partial class MainWindow : Window
             // Peaks between 45% and 98% of the canvas height above its bottom edge.
             var peakY = height * (0.45 + random.NextDouble() * 0.53);
             var verticalMotion = new DoubleAnimationUsingKeyFrames { Duration = duration };
-            // This local step shadows the wizard step field and does not change it.
-            for (var step = 0; step <= 16; step++)
+            for (var frame = 0; frame <= 16; frame++)
             {
-                var progress = step / 16.0;
+                var progress = frame / 16.0;
                 // Rises from the centered burst, peaks above it, then falls to land.
                 var relativeY = 4 * peakY * progress * (1 - progress);
                 // Canvas top is height minus rise, so each piece starts and ends at the bottom

@@ -179,7 +179,7 @@ internal sealed record NativeRestorePlan(
                     $", MOVE {QuoteLiteral(log.Name)} TO {QuoteLiteral(logPath)}";
         // Guard that aborts if the database or either target path already exists as a file or
         // directory.
-        var tx =
+        var guard =
             $"""
             USE [master];
             IF DB_ID({QuoteLiteral(destination)}) IS NOT NULL OR EXISTS (
@@ -189,7 +189,7 @@ internal sealed record NativeRestorePlan(
             )
                 THROW 51200, 'The recovery database or a destination file already exists.', 1;
             """;
-        var verifySql = new StringBuilder(tx).AppendLine();
+        var verifySql = new StringBuilder(guard).AppendLine();
         var restoreSql = new StringBuilder();
         foreach (var item in ordered)
         {

@@ -351,11 +351,11 @@ END CATCH;
             applyAttempted = apply;
             // The source connection opens only when a source is set. Failure to open is reported
             // before anything touches the copy.
-            var sourceCommunication = new SqlConnectionStringBuilder(connectionString) {
+            var sourceEndpoint = new SqlConnectionStringBuilder(connectionString) {
                 InitialCatalog = source?.Name ?? "master",
                 ApplicationIntent = ApplicationIntent.ReadOnly
             };
-            using var sourceConnection = new SqlConnection(sourceCommunication.ConnectionString, credential);
+            using var sourceConnection = new SqlConnection(sourceEndpoint.ConnectionString, credential);
             try {
                 if (source is not null) {
                     await sourceConnection.OpenAsync(cancellation);

@@ -602,12 +602,12 @@ internal static partial class SyntheticLogUndo
             throw new InvalidOperationException(
                 "The logged operation does not match the reconstructed row presence and physical location.");
         }
-        string? current16;
+        string? currentValue;
         byte[]? reconstructed;
-        string? reconstructed16;
+        string? reconstructedValue;
         try
         {
-            current16 = state.Bytes is null ? null : Utf16.GetString(state.Bytes);
+            currentValue = state.Bytes is null ? null : Utf16.GetString(state.Bytes);
             if (image is not null)
             {
                 // An inserted image must be the exact row that exists afterward.
@@ -628,17 +628,17 @@ internal static partial class SyntheticLogUndo
                     ? RewindSegments(change, state.Bytes!, tagged ? 19 : 15)
                     : RewindCompact(change, state.Bytes!, key, tagged ? 19 : 15);
             }
-            reconstructed16 = reconstructed is null ? null : Utf16.GetString(reconstructed);
+            reconstructedValue = reconstructed is null ? null : Utf16.GetString(reconstructed);
         }
         catch (DecoderFallbackException ex) { throw new InvalidOperationException("Reconstructed row bytes are not valid UTF-16.", ex); }
         // The rewound bytes become the current row for the next older change. An undone insert
         // leaves the row absent.
         states[rowKey] = new RowState(
             reconstructed, reconstructed is null ? null : logLocation);
-        var selector = new LogRowEvidence(allocation, state.Location!);
+        var evidence = new LogRowEvidence(allocation, state.Location!);
         var batch = new RecoveryBatch(connectionString, source, copy, "dbo", table, "Id", key,
-            "Value", current16, reconstructed16, selector, foreignKeys, credential);
-        return (new LogUndoRow(change.Lsn, table, key, operation, current16, reconstructed16), batch);
+            "Value", currentValue, reconstructedValue, evidence, foreignKeys, credential);
+        return (new LogUndoRow(change.Lsn, table, key, operation, currentValue, reconstructedValue), batch);
     }
 
     private static async Task RejectLaterChangesAsync(

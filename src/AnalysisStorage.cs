@@ -38,8 +38,8 @@ internal sealed record AnalysisStorage(
         // Separate databases can be mounted on separate volumes, so neither alone proves
         // capacity. Measure the actual files and the volumes for both roots.
         if (existing is not null &&
-            (existing?.Id == working.Id || existing?.IsReadOnly == true ||
-             existing?.DatabaseGuid is null)) throw new InvalidOperationException(
+            (existing.Id == working.Id || existing.IsReadOnly ||
+             existing.DatabaseGuid is null)) throw new InvalidOperationException(
             "Select a separate writable analysis database with visible identity.");
         // The session must be in the working copy so that DB_ID() and sys.dm_db_log_space_usage
         // describe it.
@@ -112,7 +112,7 @@ internal sealed record AnalysisStorage(
         {
             // @name is only a lookup and collation-normalized bracket substitution
             // cannot change a valid identifier into arbitrary executable SQL.
-            var created = $"[" + name.Replace("]", "]]") + "]";
+            var created = "[" + name.Replace("]", "]]") + "]";
             // DB_ID is checked in the same batch as CREATE. A name that is already taken fails
             // with 51301, so an unlisted database is never adopted as a new one.
             await using var create = new SqlCommand("""

@@ -371,8 +371,7 @@ END CATCH;
             try {
                 using var connection = new SqlConnection(connectionString, credential);
                 await connection.OpenAsync(cancellation);
-                var opened = await connection.BeginTransactionAsync(IsolationLevel.Serializable, cancellation);
-                transaction = (SqlTransaction)opened;
+                transaction = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, cancellation);
                 await using (transaction) {
                     try {
                         using (command = new SqlCommand(Sql, connection, transaction) { CommandTimeout = 30 }) {
@@ -449,8 +448,8 @@ END CATCH;
                 await verification.OpenAsync(cancellation);
                 // Verification reads in its own serializable transaction, which is always rolled
                 // back.
-                var fresh = await verification.BeginTransactionAsync(IsolationLevel.Serializable, cancellation);
-                var freshTransaction = (SqlTransaction)fresh;
+                var freshTransaction = (SqlTransaction)await verification.BeginTransactionAsync(
+                    IsolationLevel.Serializable, cancellation);
                 await using (freshTransaction) {
                     using (command = new SqlCommand(apply ? commitVerificationSql : rollbackVerificationSql,
                         verification, freshTransaction) { CommandTimeout = 15 }) {
